@@ -1,0 +1,41 @@
+using System;
+
+namespace pelbenix
+{
+    /// <summary>
+    /// Wires norsarioDevice to the stand-in of the device as the configuration program would:
+    /// a timer calls timer_handler, and every report the device sends back goes to rx_Process.
+    /// </summary>
+    class Program
+    {
+        static norsarioDevice device = new norsarioDevice();
+        static norsarioReceiver receiver = new norsarioReceiver();
+
+        static void Main()
+        {
+            device.delegateDevice_SendData += receiver.data_Send;
+            device.delegateDevice_DriverSendData += receiver.data_Send;
+            device.delegate_cmd_event += (code, type, text) => Console.WriteLine("event {0}: {1}", code, text);
+
+            // Search over the driver path, then open the pipe of the device found.
+            device.driver_start_FindDevices();
+            run_Ticks(3);
+            device.stop_FindDevices();
+            device.driver_open_Device(device.Info, 32, 10, 1);
+            run_Ticks(3);
+        }
+
+        static void run_Ticks(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                device.timer_handler();
+                byte[] report;
+                while ((report = receiver.rx_Take()) != null)
+                {
+                    device.rx_Process(report);
+                }
+            }
+        }
+    }
+}
