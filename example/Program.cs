@@ -23,6 +23,10 @@ namespace pelbenix
             device.stop_FindDevices();
             device.driver_open_Device(device.Info, 32, 10, 1);
             run_Ticks(3);
+
+            // Read the buttons over the open pipe; the class prints the record.
+            device.driver_get_device_buttons();
+            run_Ticks(1);
         }
 
         static void run_Ticks(int count)

@@ -4,6 +4,7 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.Text;
 
 namespace pelbenix
 {
@@ -18,6 +19,11 @@ namespace pelbenix
 
         private Queue<byte[]> replies = new Queue<byte[]>();
 
+        // By SYSTEM_USB_CMD_TYPE: the size of each record and the command of its read reply.
+        static readonly int[] record_sizes = { 20, 0, 130, 41, 28, 646, 36 };
+        static readonly byte[] read_acks = { 69, 0, 70, 71, 72, 73, 74 };
+        private Dictionary<(int, int), byte[]> records = new Dictionary<(int, int), byte[]>();
+
         /// <summary>
         /// Takes one report as either delegate of norsarioDevice sends it and queues the answers.
         /// </summary>
@@ -29,14 +35,18 @@ namespace pelbenix
                     reply(new byte[] { 5 }, find_Fields());
                     break;
                 case 64:
-                    reply(new byte[] { 65, 0x81 }, find_Fields());
+                    driver_Reply(65, find_Fields());
                     break;
                 case 66:
                     // The pipe opens only for this device's MAC; MAC and pipe ID are echoed.
                     if (txData.AsSpan(2, 5).SequenceEqual(mac))
                     {
-                        reply(new byte[] { 67, 0x81 }, txData[2..8]);
+                        driver_Reply(67, txData[2..8]);
                     }
+                    break;
+                case 68:
+                    // [68, 0x81, type, profile, type index, index]: the whole record is answered.
+                    driver_Reply(read_acks[txData[2]], record(txData[2], txData[3]));
                     break;
             }
             return true;
@@ -50,6 +60,35 @@ namespace pelbenix
             return replies.Count > 0 ? replies.Dequeue() : null;
         }
 
+        /// <summary>
+        /// The record of a type, numbered as SYSTEM_USB_CMD_TYPE, for a profile (one macro record
+        /// a profile). It starts with values of its own; the profile leads all but the state.
+        /// </summary>
+        public byte[] record(int type, int profile)
+        {
+            if (!records.TryGetValue((type, profile), out byte[] data))
+            {
+                data = new byte[record_sizes[type]];
+                for (int i = 0; i < data.Length; i++)
+                {
+                    data[i] = (byte)(type * 40 + profile * 9 + i);
+                }
+                if (type == 6)
+                {
+                    // profile, enable, UTF-8 name
+                    Array.Clear(data);
+                    data[1] = 1;
+                    Encoding.UTF8.GetBytes("Profile " + profile).CopyTo(data, 2);
+                }
+                if (type != 0)
+                {
+                    data[0] = (byte)profile;
+                }
+                records[(type, profile)] = data;
+            }
+            return data;
+        }
+
         // PID LE32, version LE32, flags, MAC 5, battery, host index.
         byte[] find_Fields()
         {
@@ -61,6 +100,16 @@ namespace pelbenix
             fields[14] = battery;
             fields[15] = hostIndex;
             return fields;
+        }
+
+        // Driver path: [cmd, 0x80|count on the first packet else its index, 62 data bytes].
+        void driver_Reply(byte cmd, byte[] data)
+        {
+            int count = (data.Length + 61) / 62;
+            for (int i = 0; i < count; i++)
+            {
+                reply(new byte[] { cmd, (byte)(i == 0 ? 0x80 | count : i) }, data[(i * 62)..Math.Min(data.Length, i * 62 + 62)]);
+            }
         }
 
         void reply(byte[] head, byte[] data)

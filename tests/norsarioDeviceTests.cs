@@ -60,6 +60,25 @@ namespace pelbenix
             run_Ticks(1);
         }
 
+        static readonly string[] read_lines = { "DRIVER_GET_DEVICE_STATE_NOTIFY", "", "DRIVER_GET_BUTTONS_DATA", "DRIVER_GET_PERFORMANCE_DATA", "DRIVER_GET_LIGHTING_DATA", "DRIVER_GET_MACROS_DATA", "DRIVER_GET_PROFILE_NAME" };
+
+        // Reads a record of profile 0 over the driver path; the printed line is the stand-in's record.
+        void read_Matches(int type)
+        {
+            Action read = type switch
+            {
+                0 => device.driver_get_device_state,
+                2 => device.driver_get_device_buttons,
+                3 => device.driver_get_device_performace,
+                4 => device.driver_get_device_lighting,
+                5 => device.driver_get_device_macros,
+                _ => device.driver_get_device_profilename,
+            };
+            read();
+            run_Ticks(1);
+            Assert.Contains(read_lines[type] + ":" + Convert.ToHexString(receiver.record(type, 0)) + Environment.NewLine, output.ToString());
+        }
+
         static byte[] report(params byte[] head)
         {
             byte[] data = new byte[64];
@@ -102,6 +121,30 @@ namespace pelbenix
             Assert.Equal(request, sent[^1]);
             run_Ticks(2);
             Assert.Equal(count + 1, sent.Count);
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(2)]
+        [InlineData(3)]
+        [InlineData(4)]
+        [InlineData(5)]
+        [InlineData(6)]
+        public void driver_read_prints_the_record(int type)
+        {
+            open_Pipe();
+            read_Matches(type);
+        }
+
+        [Fact]
+        public void read_reply_of_another_profile_is_ignored()
+        {
+            open_Pipe();
+            device.driver_get_device_buttons();
+            device.rx_Process(report(70, 0x81, 1));
+            Assert.DoesNotContain("DRIVER_GET_BUTTONS_DATA", output.ToString());
+            run_Ticks(1);
+            Assert.Contains("DRIVER_GET_BUTTONS_DATA:" + Convert.ToHexString(receiver.record(2, 0)), output.ToString());
         }
     }
 }
