@@ -1013,10 +1013,8 @@ namespace pelbenix
             driver_open(2,profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            // A built-in payload replaces strData when it is empty or when the previous driver
-            // write was a different kind. The caller's data is used only on a repeat of the same
-            // write.
-            if ((driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_BUTTON_DATA) || (strData == ""))
+            // A built-in payload replaces strData when it is empty.
+            if (strData == "")
             {
                 strData = "00010100040000000000";
             }
@@ -1031,7 +1029,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if ((driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_BUTTONS_DATA) || (strData == ""))
+            if (strData == "")
             { 
                 strData = "0001060000000000000002020000000000000204000000000000020800000000000002100000000000000A08000000000000060000000000000003FF000000000000020100000000000002020000000000000204000000000000020800000000000002100000000000000A08000000000000030100000000000003FF000000000000";
             }
@@ -1046,7 +1044,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if ((driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_PERFORMANCE_DATA) || (strData == ""))
+            if (strData == "")
             {
                 strData = "0002FFFF9001900120032003B004B00440064006800C800C401F401F384A384A000606010400000000";
             }
@@ -1061,7 +1059,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if ((driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_LIGHTING_DATA) || (strData == ""))
+            if (strData == "")
             {
                 strData = "000206FF0200FFFF0000FF8000FFFF0000FF0000FFFF0000FFFF00FF";
             }
@@ -1076,7 +1074,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if ((driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_MACRO_DATA) || (strData == ""))
+            if (strData == "")
             {
                 strData = "000000646162000000000000000000000000000000000000000000000000000000000000000884040A0004040A0002FE0A0005CE0A0084050A0004050A0087020A0007020A00000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000";
             }
@@ -1092,7 +1090,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if ((driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_MACRO_NAME) || (strData == ""))
+            if (strData == "")
             {
                 strData = "宏定义1";
             }
@@ -1112,7 +1110,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if ((driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_PROFILES_NAME) || (strData == ""))
+            if (strData == "")
             {
                 strData = "配置1";
             }
@@ -1238,7 +1236,7 @@ namespace pelbenix
 
                         if (count > 0)
                         {
-                            Array.Copy(driver_data.tx_data, 0, txData, 2, count);
+                            Array.Copy(driver_data.tx_data, too, txData, 2, count);
                             dataSend(txData, 1);
                         }
                         else
@@ -1414,6 +1412,7 @@ namespace pelbenix
                             if (driver_data.rx_data[0] == 0)
                             {
                                 string tf = "@界面匹配成功，数据为：" + driver_data.rx_data[1].ToString() + "，" + driver_data.rx_data[2].ToString();
+                                Console.WriteLine(tf);
                             }
                             break;
                         default:

@@ -23,6 +23,8 @@ namespace pelbenix
         static readonly int[] record_sizes = { 20, 0, 130, 41, 28, 646, 36 };
         static readonly byte[] read_acks = { 69, 0, 70, 71, 72, 73, 74 };
         private Dictionary<(int, int), byte[]> records = new Dictionary<(int, int), byte[]>();
+        private byte[] write_data;
+        private int write_count;
 
         /// <summary>
         /// Takes one report as either delegate of norsarioDevice sends it and queues the answers.
@@ -47,6 +49,9 @@ namespace pelbenix
                 case 68:
                     // [68, 0x81, type, profile, type index, index]: the whole record is answered.
                     driver_Reply(read_acks[txData[2]], record(txData[2], txData[3]));
+                    break;
+                case >= 75 and <= 84:
+                    write_Packet(txData);
                     break;
             }
             return true;
@@ -89,6 +94,58 @@ namespace pelbenix
             return data;
         }
 
+        // A write packet: [cmd, 0x80|count on the first packet else its index, 62 data bytes],
+        // each acked by USB_ACK; the data is applied once the last packet is in.
+        void write_Packet(byte[] txData)
+        {
+            int index = txData[1];
+            if ((txData[1] & 0x80) != 0)
+            {
+                index = 0;
+                write_count = txData[1] & 0x7F;
+                write_data = new byte[write_count * 62];
+            }
+            Array.Copy(txData, 2, write_data, index * 62, 62);
+            reply(new byte[] { 95, 0x81, txData[0], txData[1], 0 });
+            if (index == write_count - 1)
+            {
+                write_Apply(txData[0], write_data);
+            }
+        }
+
+        // The zero padding of the last packet falls outside the fields written.
+        void write_Apply(byte cmd, byte[] data)
+        {
+            switch (cmd)
+            {
+                case 75:
+                    // profile, button index, 8-byte entry; entries follow two leading bytes
+                    Array.Copy(data, 2, record(2, data[0]), 2 + data[1] * 8, 8);
+                    break;
+                case 80:
+                    // profile, macro index, UTF-8 name into the 34-byte name field at byte 3
+                    Array.Copy(data, 2, record(5, data[0]), 3, 34);
+                    break;
+                case 82:
+                    // clear: type, profile, index
+                    records[(data[0], data[1])] = new byte[record_sizes[data[0]]];
+                    break;
+                case 83:
+                    // reset: the record is built again with its first values
+                    records.Remove((data[0], data[1]));
+                    break;
+                case 84:
+                    // surface tuning: the result carries the two bytes of the request
+                    reply(new byte[] { 85, 0x81, 0, data[0], data[1] });
+                    break;
+                default:
+                    // 76 buttons, 77 performance, 78 lighting, 79 macro, 81 profile name
+                    int type = new int[] { 2, 3, 4, 5, 0, 6 }[cmd - 76];
+                    Array.Copy(data, record(type, data[0]), record_sizes[type]);
+                    break;
+            }
+        }
+
         // PID LE32, version LE32, flags, MAC 5, battery, host index.
         byte[] find_Fields()
         {
@@ -112,11 +169,11 @@ namespace pelbenix
             }
         }
 
-        void reply(byte[] head, byte[] data)
+        void reply(byte[] head, byte[] data = null)
         {
             byte[] report = new byte[64];
             head.CopyTo(report, 0);
-            data.CopyTo(report, head.Length);
+            data?.CopyTo(report, head.Length);
             replies.Enqueue(report);
         }
     }

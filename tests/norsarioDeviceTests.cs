@@ -146,5 +146,118 @@ namespace pelbenix
             run_Ticks(1);
             Assert.Contains("DRIVER_GET_BUTTONS_DATA:" + Convert.ToHexString(receiver.record(2, 0)), output.ToString());
         }
+
+        static byte[] counting(int length)
+        {
+            byte[] data = new byte[length];
+            for (int i = 1; i < length; i++)
+            {
+                data[i] = (byte)(200 - i);
+            }
+            return data;
+        }
+
+        [Theory]
+        [InlineData(2)]
+        [InlineData(3)]
+        [InlineData(4)]
+        [InlineData(5)]
+        public void record_write_is_read_back(int type)
+        {
+            open_Pipe();
+            byte[] data = counting(receiver.record(type, 0).Length);
+            string hex = Convert.ToHexString(data);
+            Action write = type switch
+            {
+                2 => () => device.driver_update_device_buttons(0, hex),
+                3 => () => device.driver_update_device_performance(0, hex),
+                4 => () => device.driver_update_device_lighting(0, hex),
+                _ => () => device.driver_update_device_macro(0, 0, hex),
+            };
+            write();
+            run_Ticks(12);
+            Assert.Equal(data, receiver.record(type, 0));
+            read_Matches(type);
+        }
+
+        [Fact]
+        public void button_write_sets_one_entry()
+        {
+            open_Pipe();
+            device.driver_update_device_button(0, 3, "00030102030405060708");
+            run_Ticks(2);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, receiver.record(2, 0)[26..34]);
+            read_Matches(2);
+        }
+
+        [Fact]
+        public void macro_name_write_sets_the_name_field()
+        {
+            open_Pipe();
+            device.driver_update_device_macroname(0, 2, "Fire");
+            run_Ticks(2);
+            byte[] field = new byte[34];
+            "Fire"u8.ToArray().CopyTo(field, 0);
+            Assert.Equal(field, receiver.record(5, 0)[3..37]);
+            read_Matches(5);
+        }
+
+        [Fact]
+        public void profile_name_write_is_read_back()
+        {
+            open_Pipe();
+            device.driver_update_device_profilename(0, 1, "Work");
+            run_Ticks(2);
+            byte[] record = new byte[36];
+            new byte[] { 0, 1, (byte)'W', (byte)'o', (byte)'r', (byte)'k' }.CopyTo(record, 0);
+            Assert.Equal(record, receiver.record(6, 0));
+            read_Matches(6);
+        }
+
+        [Fact]
+        public void empty_data_sends_the_built_in_payload()
+        {
+            open_Pipe();
+            device.driver_update_device_lighting(0, "");
+            run_Ticks(2);
+            Assert.Equal(Convert.FromHexString("000206FF0200FFFF0000FF8000FFFF0000FF0000FFFF0000FFFF00FF"), receiver.record(4, 0));
+        }
+
+        [Fact]
+        public void clear_zeroes_and_reset_restores_a_record()
+        {
+            open_Pipe();
+            device.driver_clear_data(2, 0, 0);
+            run_Ticks(2);
+            Assert.Equal(new byte[130], receiver.record(2, 0));
+            read_Matches(2);
+            device.driver_reset_data(2, 0, 0);
+            run_Ticks(2);
+            Assert.Equal(new norsarioReceiver().record(2, 0), receiver.record(2, 0));
+        }
+
+        [Fact]
+        public void surface_tuning_prints_its_result()
+        {
+            open_Pipe();
+            device.driver_turning_surface(true);
+            run_Ticks(2);
+            Assert.Contains("@界面匹配成功，数据为：1，0", output.ToString());
+        }
+
+        [Fact]
+        public void failed_usb_ack_restarts_the_write()
+        {
+            open_Pipe();
+            byte[] data = counting(130);
+            device.driver_update_device_buttons(0, Convert.ToHexString(data));
+            run_Ticks(1);
+            int count = sent.Count;
+            device.rx_Process(report(95, 0x81, 76, 1, 1));
+            run_Ticks(1);
+            Assert.Equal(0x83, sent[count][1]);
+            run_Ticks(3);
+            Assert.Equal(data, receiver.record(2, 0));
+        }
     }
 }
