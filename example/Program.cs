@@ -27,6 +27,20 @@ namespace pelbenix
             // Read the buttons over the open pipe; the class prints the record.
             device.driver_get_device_buttons();
             run_Ticks(1);
+
+            // Search over the device path, then open the device and read its name, serial number,
+            // host config and flash tables into buffers sized for the stand-in's table.
+            device.start_FindDevices();
+            run_Ticks(3);
+            device.stop_FindDevices();
+            device.open_deviceinfo.table_Start = 0;
+            device.open_deviceinfo.table_Size = (UInt32)receiver.flash.Length;
+            device.open_deviceinfo.map_size = 1024;
+            device.open_deviceinfo.hostCfg = new byte[receiver.host_config.Length];
+            device.open_deviceinfo.tableData = new byte[receiver.flash.Length];
+            device.loadingBar_init((1024 + 24576) / 32 + 3);
+            device.open_Device(device.Info, 32, 10, 1);
+            run_Ticks(400);
         }
 
         static void run_Ticks(int count)

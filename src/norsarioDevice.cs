@@ -413,7 +413,7 @@ namespace pelbenix
                                     // host config (read mode) or ends.
                                     if ((Rx_FIFO[0] > 0) && (Rx_FIFO[0] <= 16))
                                     {
-                                        byte[] sn_bytes = new byte[17];
+                                        byte[] sn_bytes = new byte[Rx_FIFO[0]];
                                         Array.Copy(Rx_FIFO, 1, sn_bytes, 0, Rx_FIFO[0]);
                                         this.Info.sn = System.Text.Encoding.UTF8.GetString(sn_bytes);
                                         for (int i = 0; i < find_list.Count; i++)
@@ -817,6 +817,19 @@ namespace pelbenix
             set_newDeviceStep(DEVICE_STEP_T.DEVICE_STEP_NONE);
         }
 
+        /// <summary>
+        /// Opens usbinfo over the device path like driver_open_Device and reads its name, serial
+        /// number, host config and flash tables in turn (DEVICE_MODE_READ). The table geometry,
+        /// hostCfg, tableData and the progress bar are set by the caller beforehand.
+        /// </summary>
+        public void open_Device(norsarioSuiyi.wanisharetoall.this_info_t usbinfo, byte maxpacketSize, byte timeInterval, int type)
+        {
+            set_openDevice(usbinfo, maxpacketSize, timeInterval, type);
+            open_deviceinfo.mode = DEVICE_MODE_T.DEVICE_MODE_READ;
+            reTxProcessTimer_Start();
+            set_newDeviceStep(DEVICE_STEP_T.DEVICE_STEP_NAME_READ);
+        }
+
         string get_device_info(norsarioSuiyi.wanisharetoall.this_info_t deviceinfo)
         {
             // Fields are joined with "#": two fixed fields, the PID as 8 hex digits, MAC, version
@@ -924,9 +937,8 @@ namespace pelbenix
         /// Opening stops any search, makes usbinfo the only entry in the device list and stores the
         /// packet size and time interval from the caller before the pipe is requested.
         /// </summary>
-        public void driver_open_Device(norsarioSuiyi.wanisharetoall.this_info_t usbinfo,byte maxpacketSize,byte timeInterval, int type)
+        void set_openDevice(norsarioSuiyi.wanisharetoall.this_info_t usbinfo, byte maxpacketSize, byte timeInterval, int type)
         {
-            driver_open(2,0);
             stop_FindDevices();
             this.Info = usbinfo;
             this.Info.deviceType = type;
@@ -935,6 +947,12 @@ namespace pelbenix
             find_list.Add(usbinfo);
             open_deviceinfo.maxSize = (int)maxpacketSize;
             open_deviceinfo.timeInterval = timeInterval;
+        }
+
+        public void driver_open_Device(norsarioSuiyi.wanisharetoall.this_info_t usbinfo,byte maxpacketSize,byte timeInterval, int type)
+        {
+            driver_open(2,0);
+            set_openDevice(usbinfo, maxpacketSize, timeInterval, type);
             reTxProcessTimer_Start();
             // The ID changes on every open (wrapping from 255 to 0); the open ack has to echo it
             // together with the MAC before the pipe counts as open.

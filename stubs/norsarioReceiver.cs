@@ -4,6 +4,7 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace pelbenix
@@ -16,6 +17,10 @@ namespace pelbenix
         public byte[] mac = new byte[] { 0xC1, 0x22, 0x3A, 0x04, 0x5E };
         public byte battery = 87;
         public byte hostIndex = 1;
+        public string name = "Wireless Mouse";
+        public string sn = "SN0001";
+        public byte[] host_config = pattern(100, 3);
+        public byte[] flash = pattern(32768, 5);
 
         private Queue<byte[]> replies = new Queue<byte[]>();
 
@@ -35,6 +40,20 @@ namespace pelbenix
             {
                 case 4:
                     reply(new byte[] { 5 }, find_Fields());
+                    break;
+                case 6:
+                    device_Reply(txData, counted(name));
+                    break;
+                case 10:
+                    device_Reply(txData, counted(sn));
+                    break;
+                case 12:
+                    device_Reply(txData, host_config);
+                    break;
+                case 16:
+                    // [..., table_Start LE32, table_Size LE32]
+                    int start = (int)BinaryPrimitives.ReadUInt32LittleEndian(txData.AsSpan(9));
+                    device_Reply(txData, flash[start..(start + (int)BinaryPrimitives.ReadUInt32LittleEndian(txData.AsSpan(13)))]);
                     break;
                 case 64:
                     driver_Reply(65, find_Fields());
@@ -144,6 +163,34 @@ namespace pelbenix
                     Array.Copy(data, record(type, data[0]), record_sizes[type]);
                     break;
             }
+        }
+
+        // Device path: [ack | 0x80 on the last packet, index lo, index hi, len, data]; packet i
+        // carries the bytes at i*maxSize of the whole, maxSize as the request names it.
+        void device_Reply(byte[] txData, byte[] whole)
+        {
+            int maxSize = txData[6];
+            int offset = (txData[7] | (txData[8] << 8)) * maxSize;
+            byte[] data = whole.Skip(offset).Take(maxSize).ToArray();
+            byte ack = (byte)((txData[0] + 1) | (offset + maxSize >= whole.Length ? 0x80 : 0));
+            reply(new byte[] { ack, txData[7], txData[8], (byte)data.Length }, data);
+        }
+
+        // [n, n UTF-8 bytes]
+        static byte[] counted(string text)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
+            return new byte[] { (byte)bytes.Length }.Concat(bytes).ToArray();
+        }
+
+        static byte[] pattern(int length, int step)
+        {
+            byte[] data = new byte[length];
+            for (int i = 0; i < length; i++)
+            {
+                data[i] = (byte)(i * step + (i >> 8));
+            }
+            return data;
         }
 
         // PID LE32, version LE32, flags, MAC 5, battery, host index.

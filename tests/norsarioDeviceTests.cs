@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // norsarioDevice writes its results to Console, so the tests run one at a time.
@@ -58,6 +59,20 @@ namespace pelbenix
             device.stop_FindDevices();
             device.driver_open_Device(device.Info, 32, 10, 1);
             run_Ticks(1);
+        }
+
+        // Device-path search, then the open with buffers and geometry for the stand-in's table.
+        void open_DevicePath()
+        {
+            device.start_FindDevices();
+            run_Ticks(1);
+            device.stop_FindDevices();
+            device.open_deviceinfo.table_Size = (UInt32)receiver.flash.Length;
+            device.open_deviceinfo.map_size = 1024;
+            device.open_deviceinfo.hostCfg = new byte[receiver.host_config.Length];
+            device.open_deviceinfo.tableData = new byte[receiver.flash.Length];
+            device.loadingBar_init(1000);
+            device.open_Device(device.Info, 32, 10, 1);
         }
 
         static readonly string[] read_lines = { "DRIVER_GET_DEVICE_STATE_NOTIFY", "", "DRIVER_GET_BUTTONS_DATA", "DRIVER_GET_PERFORMANCE_DATA", "DRIVER_GET_LIGHTING_DATA", "DRIVER_GET_MACROS_DATA", "DRIVER_GET_PROFILE_NAME" };
@@ -258,6 +273,46 @@ namespace pelbenix
             Assert.Equal(0x83, sent[count][1]);
             run_Ticks(3);
             Assert.Equal(data, receiver.record(2, 0));
+        }
+
+        [Fact]
+        public void open_reads_name_sn_host_config_and_tables()
+        {
+            open_DevicePath();
+            run_Ticks(400);
+            Assert.Equal(new[] { 302, 303, 304, 305, 308 }, events.Select(e => e.code).Where(code => code > 301 && code != 307));
+            Assert.Contains((302, receiver.name), events);
+            Assert.Contains((303, receiver.sn), events);
+            Assert.Equal(receiver.host_config, device.open_deviceinfo.hostCfg);
+            foreach (var (start, end) in new[] { (0, 8192 + 1024), (16384, 16384 + 1024), (24576, 24576 + 1024) })
+            {
+                Assert.Equal(receiver.flash[start..end], device.open_deviceinfo.tableData[start..end]);
+            }
+            var progress = events.Where(e => e.code == 307).Select(e => int.Parse(e.text)).ToList();
+            Assert.True(progress.Count > 300);
+            Assert.Equal(progress.OrderBy(value => value), progress);
+            Assert.True(device.open_deviceinfo.openFlag);
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("SN-0123456789ABCD")]
+        public void sn_length_outside_1_to_16_raises_no_event(string sn)
+        {
+            receiver.sn = sn;
+            open_DevicePath();
+            run_Ticks(400);
+            Assert.DoesNotContain(events, e => e.code == 303);
+            Assert.Contains(events, e => e.code == 308);
+        }
+
+        [Fact]
+        public void name_reply_out_of_order_sends_index_error()
+        {
+            open_DevicePath();
+            device.rx_Process(report(7, 5, 0, 1, 0));
+            run_Ticks(1);
+            Assert.Equal(new byte[] { 3 }.Concat(receiver.mac).Concat(new byte[] { 32, 0, 0, 7 }), sent[^1]);
         }
     }
 }
