@@ -637,6 +637,8 @@ namespace pelbenix
             newData[baseData.Length] = (byte)data.Length;
             Array.Copy(data, 0, newData, baseData.Length + 1, data.Length);
             txPendingDatas.Add(newData);
+            // The resend timer serves the queue: each tick in DEVICE_STEP_NONE sends its head again.
+            reTxProcessTimer_Start();
             // When nothing is in flight the frame is sent at once; otherwise it waits in the queue
             // and goes out from DEVICE_STEP_NONE after the frames before it have been
             // acknowledged.
@@ -828,6 +830,18 @@ namespace pelbenix
             open_deviceinfo.mode = DEVICE_MODE_T.DEVICE_MODE_READ;
             reTxProcessTimer_Start();
             set_newDeviceStep(DEVICE_STEP_T.DEVICE_STEP_NAME_READ);
+        }
+
+        /// <summary>
+        /// Writes the 128 bytes of data into macro key slot index of the opened device, in chunks
+        /// of maxSize-1 bytes, each acked before the next goes out.
+        /// </summary>
+        public void start_MacroKeyUpdate(byte index, byte[] data)
+        {
+            macro_update_index = index;
+            macro_update_data = data;
+            reTxProcessTimer_Start();
+            set_newDeviceStep(DEVICE_STEP_T.DEVICE_STEP_FLASH_CONFIG_MACRO_UPDATE);
         }
 
         string get_device_info(norsarioSuiyi.wanisharetoall.this_info_t deviceinfo)

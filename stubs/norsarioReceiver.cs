@@ -21,6 +21,7 @@ namespace pelbenix
         public string sn = "SN0001";
         public byte[] host_config = pattern(100, 3);
         public byte[] flash = pattern(32768, 5);
+        public byte[][] macro_keys = Enumerable.Range(0, 16).Select(slot => new byte[128]).ToArray();
 
         private Queue<byte[]> replies = new Queue<byte[]>();
 
@@ -54,6 +55,23 @@ namespace pelbenix
                     // [..., table_Start LE32, table_Size LE32]
                     int start = (int)BinaryPrimitives.ReadUInt32LittleEndian(txData.AsSpan(9));
                     device_Reply(txData, flash[start..(start + (int)BinaryPrimitives.ReadUInt32LittleEndian(txData.AsSpan(13)))]);
+                    break;
+                case 3:
+                    // DEVICE_ERROR_INDEX_ACK is taken without an answer.
+                    break;
+                case 8:
+                    // A queued frame [cmd, MAC 5, maxSize, index lo, index hi, len, payload]; the
+                    // payload of DEVICE_INFO_NAME_UPDATECMD is [n, n UTF-8 bytes].
+                    name = Encoding.UTF8.GetString(txData, 11, txData[10]);
+                    reply(new byte[] { 9, txData[7], txData[8] });
+                    break;
+                case 32:
+                    // [32, MAC 5, maxSize, slot, offset, len, data]
+                    Array.Copy(txData, 10, macro_keys[txData[7]], txData[8], txData[9]);
+                    reply(new byte[] { 33, txData[7], txData[8] });
+                    break;
+                case < 64:
+                    reply(new byte[] { (byte)(txData[0] + 1), txData[7], txData[8] });
                     break;
                 case 64:
                     driver_Reply(65, find_Fields());

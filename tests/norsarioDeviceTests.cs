@@ -37,18 +37,22 @@ namespace pelbenix
             for (int i = 0; i < count; i++)
             {
                 device.timer_handler();
-                byte[] report;
-                while ((report = receiver.rx_Take()) != null)
-                {
-                    device.rx_Process(report);
-                }
+                deliver();
             }
         }
 
-        // A tick whose answers are lost on the way back.
-        void tick_Lost()
+        void deliver()
         {
-            device.timer_handler();
+            byte[] report;
+            while ((report = receiver.rx_Take()) != null)
+            {
+                device.rx_Process(report);
+            }
+        }
+
+        // The waiting replies are lost on the way back.
+        void lose()
+        {
             while (receiver.rx_Take() != null) { }
         }
 
@@ -126,7 +130,8 @@ namespace pelbenix
             run_Ticks(1);
             device.stop_FindDevices();
             device.driver_open_Device(device.Info, 32, 10, 1);
-            tick_Lost();
+            device.timer_handler();
+            lose();
             byte[] request = sent[^1];
             int count = sent.Count;
             // A wrong pipe ID keeps the request going out; the stand-in's echo ends it.
@@ -313,6 +318,72 @@ namespace pelbenix
             device.rx_Process(report(7, 5, 0, 1, 0));
             run_Ticks(1);
             Assert.Equal(new byte[] { 3 }.Concat(receiver.mac).Concat(new byte[] { 32, 0, 0, 7 }), sent[^1]);
+        }
+
+        [Fact]
+        public void macro_key_update_fills_the_slot()
+        {
+            open_Pipe();
+            byte[] data = counting(128);
+            device.start_MacroKeyUpdate(2, data);
+            run_Ticks(5);
+            Assert.Equal(4, sent[^1][9]);
+            Assert.Equal(data, receiver.macro_keys[2]);
+            int count = sent.Count;
+            run_Ticks(1);
+            Assert.Equal(count, sent.Count);
+        }
+
+        [Fact]
+        public void queued_frames_are_confirmed_in_order()
+        {
+            open_Pipe();
+            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_INFO_NAME_UPDATECMD, 1, new byte[] { 4, (byte)'D', (byte)'e', (byte)'s', (byte)'k' });
+            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 2, new byte[] { 2 });
+            deliver();
+            int count = sent.Count;
+            run_Ticks(2);
+            Assert.Equal(count, sent.Count);
+
+            open_DevicePath();
+            run_Ticks(400);
+            Assert.Contains((302, "Desk"), events);
+        }
+
+        [Fact]
+        public void queued_frame_whose_answer_is_lost_is_sent_again()
+        {
+            open_Pipe();
+            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 7, new byte[] { 1 });
+            byte[] frame = sent[^1];
+            lose();
+            int count = sent.Count;
+            run_Ticks(2);
+            Assert.Equal(count + 1, sent.Count);
+            Assert.Equal(frame, sent[^1]);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void init_drops_queued_frames_close_keeps_them(bool init)
+        {
+            open_Pipe();
+            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 7, new byte[] { 1 });
+            byte[] first = sent[^1];
+            lose();
+            if (init)
+                device.Device_Init(1);
+            else
+                device.Device_Close();
+            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 8, new byte[] { 2 });
+            deliver();
+            int count = sent.Count;
+            run_Ticks(1);
+            if (init)
+                Assert.Equal(count, sent.Count);
+            else
+                Assert.Equal(first, sent[count]);
         }
     }
 }
