@@ -39,11 +39,20 @@ namespace pelbenix
         {
             switch (txData[0])
             {
+                case 3:
+                    // DEVICE_ERROR_INDEX_ACK is taken without an answer.
+                    break;
                 case 4:
                     reply(new byte[] { 5 }, find_Fields());
                     break;
                 case 6:
                     device_Reply(txData, counted(name));
+                    break;
+                case 8:
+                    // A queued frame [cmd, MAC 5, maxSize, index lo, index hi, len, payload]; the
+                    // payload of DEVICE_INFO_NAME_UPDATECMD is [n, n UTF-8 bytes].
+                    name = Encoding.UTF8.GetString(txData, 11, txData[10]);
+                    reply(new byte[] { 9, txData[7], txData[8] });
                     break;
                 case 10:
                     device_Reply(txData, counted(sn));
@@ -55,15 +64,6 @@ namespace pelbenix
                     // [..., table_Start LE32, table_Size LE32]
                     int start = (int)BinaryPrimitives.ReadUInt32LittleEndian(txData.AsSpan(9));
                     device_Reply(txData, flash[start..(start + (int)BinaryPrimitives.ReadUInt32LittleEndian(txData.AsSpan(13)))]);
-                    break;
-                case 3:
-                    // DEVICE_ERROR_INDEX_ACK is taken without an answer.
-                    break;
-                case 8:
-                    // A queued frame [cmd, MAC 5, maxSize, index lo, index hi, len, payload]; the
-                    // payload of DEVICE_INFO_NAME_UPDATECMD is [n, n UTF-8 bytes].
-                    name = Encoding.UTF8.GetString(txData, 11, txData[10]);
-                    reply(new byte[] { 9, txData[7], txData[8] });
                     break;
                 case 32:
                     // [32, MAC 5, maxSize, slot, offset, len, data]
