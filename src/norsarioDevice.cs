@@ -329,11 +329,11 @@ namespace pelbenix
                             // updates the battery value instead of adding a second entry.
                             for (int i = 0; i < find_list.Count; i++)
                             {
-                                var edem = find_list[i];
-                                if (edem.mac == this.Info.mac)
+                                var entry = find_list[i];
+                                if (entry.mac == this.Info.mac)
                                 {
                                     find_flag = true;
-                                    edem.batteryValue = this.Info.batteryValue;
+                                    entry.batteryValue = this.Info.batteryValue;
                                     break;
                                 }
                             }
@@ -366,10 +366,10 @@ namespace pelbenix
                                     Info.name = System.Text.Encoding.UTF8.GetString(name_bytes);
                                     for (int i = 0; i < find_list.Count; i++)
                                     {
-                                        var edem = find_list[i];
-                                        if (edem.mac == this.open_deviceinfo.Info.mac)
+                                        var entry = find_list[i];
+                                        if (entry.mac == this.open_deviceinfo.Info.mac)
                                         {
-                                            edem.name = Info.name;
+                                            entry.name = Info.name;
                                             break;
                                         }
                                     }
@@ -418,10 +418,10 @@ namespace pelbenix
                                         this.Info.sn = System.Text.Encoding.UTF8.GetString(sn_bytes);
                                         for (int i = 0; i < find_list.Count; i++)
                                         {
-                                            var edem = find_list[i];
-                                            if (edem.mac == this.open_deviceinfo.Info.mac)
+                                            var entry = find_list[i];
+                                            if (entry.mac == this.open_deviceinfo.Info.mac)
                                             {
-                                                edem.sn = Info.sn;
+                                                entry.sn = Info.sn;
                                                 break;
                                             }
                                         }
@@ -652,7 +652,7 @@ namespace pelbenix
         public void tx_Process()
         {
             reTxProcessTimerCnt = 0;
-            byte[] bbb;
+            byte[] txData;
             byte[] mac_byte = new byte[5];
             if (open_deviceinfo.Info.mac != null)
             {
@@ -685,25 +685,25 @@ namespace pelbenix
                             }
                             break;
                         case DEVICE_STEP_T.DEVICE_STEP_FIND:
-                            bbb = new byte[] { (byte)DEVICE_CMD_T.DEVICE_FIND_CMD, find_rng[0], find_rng[1], find_rng[2], find_rng[3], find_rng[4] };
-                            dataSend(bbb, 0);
+                            txData = new byte[] { (byte)DEVICE_CMD_T.DEVICE_FIND_CMD, find_rng[0], find_rng[1], find_rng[2], find_rng[3], find_rng[4] };
+                            dataSend(txData, 0);
                             break;
                         case DEVICE_STEP_T.DEVICE_STEP_NAME_READ:
                             {
-                                bbb = new byte[] { (byte)DEVICE_CMD_T.DEVICE_INFO_NAME_CMD, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)(open_deviceinfo.txIndex & 0xff), (byte)((open_deviceinfo.txIndex >> 8) & 0xff), };
-                                dataSendWithOpen(bbb);
+                                txData = new byte[] { (byte)DEVICE_CMD_T.DEVICE_INFO_NAME_CMD, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)(open_deviceinfo.txIndex & 0xff), (byte)((open_deviceinfo.txIndex >> 8) & 0xff), };
+                                dataSendWithOpen(txData);
                             }
                             break;
                         case DEVICE_STEP_T.DEVICE_STEP_SN_READ:
                             {
-                                bbb = new byte[] { (byte)DEVICE_CMD_T.DEVICE_INFO_SN_CMD, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)(open_deviceinfo.txIndex & 0xff), (byte)((open_deviceinfo.txIndex >> 8) & 0xff) };
-                                dataSendWithOpen(bbb);
+                                txData = new byte[] { (byte)DEVICE_CMD_T.DEVICE_INFO_SN_CMD, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)(open_deviceinfo.txIndex & 0xff), (byte)((open_deviceinfo.txIndex >> 8) & 0xff) };
+                                dataSendWithOpen(txData);
                             }
                             break;
                         case DEVICE_STEP_T.DEVICE_STEP_HOST_CONFIG_READ:
                             {
-                                bbb = new byte[] { (byte)DEVICE_CMD_T.DEVICE_HOST_CONFIG_READ, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)(open_deviceinfo.txIndex & 0xff), (byte)((open_deviceinfo.txIndex >> 8) & 0xff) };
-                                dataSendWithOpen(bbb);
+                                txData = new byte[] { (byte)DEVICE_CMD_T.DEVICE_HOST_CONFIG_READ, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)(open_deviceinfo.txIndex & 0xff), (byte)((open_deviceinfo.txIndex >> 8) & 0xff) };
+                                dataSendWithOpen(txData);
                             }
                             break;
                         case DEVICE_STEP_T.DEVICE_STEP_FLASH_CONFIG_READ_MACRO:
@@ -712,8 +712,8 @@ namespace pelbenix
                         case DEVICE_STEP_T.DEVICE_STEP_FLASH_CONFIG_READ_MAP0:
 
                             {
-                                bbb = new byte[] { (byte)DEVICE_CMD_T.DEVICE_FLASH_CONFIG_READ, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)(open_deviceinfo.txIndex & 0xff), (byte)((open_deviceinfo.txIndex >> 8) & 0xff), (byte)(((open_deviceinfo.table_Start >> 0) & 0xff)), (byte)(((open_deviceinfo.table_Start >> 8) & 0xff)), (byte)(((open_deviceinfo.table_Start >> 16) & 0xff)), (byte)(((open_deviceinfo.table_Start >> 24) & 0xff)), (byte)(((open_deviceinfo.table_Size >> 0) & 0xff)), (byte)(((open_deviceinfo.table_Size >> 8) & 0xff)), (byte)(((open_deviceinfo.table_Size >> 16) & 0xff)), (byte)(((open_deviceinfo.table_Size >> 24) & 0xff)) };
-                                dataSendWithOpen(bbb);
+                                txData = new byte[] { (byte)DEVICE_CMD_T.DEVICE_FLASH_CONFIG_READ, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)(open_deviceinfo.txIndex & 0xff), (byte)((open_deviceinfo.txIndex >> 8) & 0xff), (byte)(((open_deviceinfo.table_Start >> 0) & 0xff)), (byte)(((open_deviceinfo.table_Start >> 8) & 0xff)), (byte)(((open_deviceinfo.table_Start >> 16) & 0xff)), (byte)(((open_deviceinfo.table_Start >> 24) & 0xff)), (byte)(((open_deviceinfo.table_Size >> 0) & 0xff)), (byte)(((open_deviceinfo.table_Size >> 8) & 0xff)), (byte)(((open_deviceinfo.table_Size >> 16) & 0xff)), (byte)(((open_deviceinfo.table_Size >> 24) & 0xff)) };
+                                dataSendWithOpen(txData);
                             }
                             break;
                         case DEVICE_STEP_T.DEVICE_STEP_FLASH_CONFIG_MACRO_UPDATE:
@@ -726,17 +726,17 @@ namespace pelbenix
                                 // Here byte 7 is the macro slot and byte 8 is the byte offset, not
                                 // a 16-bit packet index as in the other requests.
                                 byte[] baseData = new byte[] { (byte)DEVICE_CMD_T.DEVICE_MACROKEY_UPDATE, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)macro_update_index, (byte)(open_deviceinfo.txIndex) };
-                                bbb = new byte[baseData.Length + open_deviceinfo.maxSize];
-                                Array.Copy(baseData, bbb, baseData.Length);
-                                bbb[baseData.Length] = (byte)(open_deviceinfo.maxSize - 1);
+                                txData = new byte[baseData.Length + open_deviceinfo.maxSize];
+                                Array.Copy(baseData, txData, baseData.Length);
+                                txData[baseData.Length] = (byte)(open_deviceinfo.maxSize - 1);
                                 // The last macro chunk is cut to the bytes left before offset 128
                                 // so the copy never reads past byte 127 of macro_update_data.
                                 if ((128 - open_deviceinfo.txIndex) < (open_deviceinfo.maxSize - 1))
                                 {
-                                    bbb[baseData.Length] = (byte)(128 - open_deviceinfo.txIndex);
+                                    txData[baseData.Length] = (byte)(128 - open_deviceinfo.txIndex);
                                 }
-                                Array.Copy(macro_update_data, open_deviceinfo.txIndex, bbb, baseData.Length + 1, bbb[baseData.Length]);
-                                dataSendWithOpen(bbb);
+                                Array.Copy(macro_update_data, open_deviceinfo.txIndex, txData, baseData.Length + 1, txData[baseData.Length]);
+                                dataSendWithOpen(txData);
                             }
                             break;
                         default:
@@ -1025,18 +1025,18 @@ namespace pelbenix
             driver_open(2, 0);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            string cnt = "";
+            string strData = "";
             if (flag)
             {
-                cnt = "0100";
+                strData = "0100";
             }
             else
             {
-                cnt = "0200";
+                strData = "0200";
             }
             // The surface tuning payload is two bytes chosen by flag.
             driver_data.tx_cmd = (byte)DEVICE_CMD_T.SURFACE_TUNING_CMD;
-            driver_data.tx_data = norsarioSuiyi.wanisharetoall.hexStringToBytes(cnt);
+            driver_data.tx_data = norsarioSuiyi.wanisharetoall.hexStringToBytes(strData);
             set_newDeviceStep(DEVICE_STEP_T.DRIVER_SURFACE_TUNING);
             driver_data.tx_last_step = device_step;
         }
@@ -1257,8 +1257,8 @@ namespace pelbenix
                     else
                         txData[1] = driver_data.tx_index;
                     {
-                        int too = driver_data.tx_index * driver_data.max_packet_size;
-                        int count = driver_data.tx_data.Length - too;
+                        int offset = driver_data.tx_index * driver_data.max_packet_size;
+                        int count = driver_data.tx_data.Length - offset;
                         // The last packet carries only the remaining bytes; txData keeps its full
                         // length with zero padding after them.
                         if (count > driver_data.max_packet_size)
@@ -1268,7 +1268,7 @@ namespace pelbenix
 
                         if (count > 0)
                         {
-                            Array.Copy(driver_data.tx_data, too, txData, 2, count);
+                            Array.Copy(driver_data.tx_data, offset, txData, 2, count);
                             dataSend(txData, 1);
                         }
                         else
@@ -1347,11 +1347,11 @@ namespace pelbenix
                                 bool find_flag = false;
                                 for (int i = 0; i < find_list.Count; i++)
                                 {
-                                    var edem = find_list[i];
-                                    if (edem.mac == this.Info.mac)
+                                    var entry = find_list[i];
+                                    if (entry.mac == this.Info.mac)
                                     {
                                         find_flag = true;
-                                        edem.batteryValue = this.Info.batteryValue;
+                                        entry.batteryValue = this.Info.batteryValue;
                                         break;
                                     }
                                 }
@@ -1443,8 +1443,7 @@ namespace pelbenix
                         case DEVICE_CMD_T.SURFACE_TUNING_ACK:
                             if (driver_data.rx_data[0] == 0)
                             {
-                                string tf = "@界面匹配成功，数据为：" + driver_data.rx_data[1].ToString() + "，" + driver_data.rx_data[2].ToString();
-                                Console.WriteLine(tf);
+                                Console.WriteLine("@界面匹配成功，数据为：" + driver_data.rx_data[1].ToString() + "，" + driver_data.rx_data[2].ToString());
                             }
                             break;
                         default:
