@@ -142,17 +142,17 @@ namespace pelbenix
         private List<byte[]> txPendingDatas = new List<byte[]>();
 
         /// <summary>
-        /// The single packet in flight. While txpengdingFlag is set no new packet is accepted; type
+        /// The single packet in flight. While txpendingFlag is set no new packet is accepted; type
         /// 0 sends through the device delegate, any other value through the driver delegate.
         /// </summary>
-        public struct tx_pengding_t
+        public struct tx_pending_t
         {
-            public bool txpengdingFlag;
+            public bool txpendingFlag;
             public int length;
             public byte[] txData;
             public int type;
         }
-        private tx_pengding_t tx_pengding;
+        private tx_pending_t tx_pending;
         private DEVICE_STEP_T device_step;
         public delegate bool Device_Send_t(byte[] txData);
         public event Device_Send_t delegateDevice_SendData;
@@ -215,10 +215,10 @@ namespace pelbenix
         public void Device_Init(int type)
         {
             this.Info.deviceType = type;
-            tx_pengding.txpengdingFlag = false;
+            tx_pending.txpendingFlag = false;
             this.txPendingDatas.Clear();
             set_newDeviceStep(DEVICE_STEP_T.DEVICE_STEP_NONE);
-            readInfoTimer_flag = false;
+            reTxProcessTimer_flag = false;
         }
         
         /// <summary>
@@ -227,16 +227,16 @@ namespace pelbenix
         /// </summary>
         public void Device_Close()
         {
-            tx_pengding.txpengdingFlag = false;
+            tx_pending.txpendingFlag = false;
             set_newDeviceStep(DEVICE_STEP_T.DEVICE_STEP_NONE);
         }
 
-        private bool readInfoTimer_flag = false;
+        private bool reTxProcessTimer_flag = false;
         
         int reTxProcessTimerCnt = 0;
         private void reTxProcessTimer_Start()
         {
-            readInfoTimer_flag = true;
+            reTxProcessTimer_flag = true;
             reTxProcessTimerCnt = 0;
         }
         private void reTxProcessTimer_Reset()
@@ -247,7 +247,7 @@ namespace pelbenix
         private void reTxProcessTimer_Stop()
         {
             reTxProcessTimerCnt = 0;
-            readInfoTimer_flag = false;
+            reTxProcessTimer_flag = false;
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace pelbenix
         /// </summary>
         public void timer_handler()
         {
-            if (readInfoTimer_flag)
+            if (reTxProcessTimer_flag)
             {
                 reTxProcessTimerCnt++;
                 reTxProcessTimerCnt = 0;
@@ -271,7 +271,7 @@ namespace pelbenix
             // matches no step, so the next tick or tx_Process call sends the current step's packet
             // again.
             reTxProcessTimerCnt = 0;
-            tx_pengding.txpengdingFlag = false;
+            tx_pending.txpendingFlag = false;
             // Byte 0 carries the command in its low 7 bits; bit 0x80 marks the last packet of a
             // multi-packet reply, so it is masked off before the command is compared.
             DEVICE_CMD_T cmd = (DEVICE_CMD_T)(rxData[0] & 0x7F);
@@ -593,12 +593,12 @@ namespace pelbenix
         /// </summary>
         bool dataSend(byte[] txdata, int type)
         {
-            if (tx_pengding.txpengdingFlag == false)
+            if (tx_pending.txpendingFlag == false)
             {
-                tx_pengding.type = type;
-                tx_pengding.txData = txdata;
-                tx_pengding.length = txdata.Length;
-                tx_pengding.txpengdingFlag = true;
+                tx_pending.type = type;
+                tx_pending.txData = txdata;
+                tx_pending.length = txdata.Length;
+                tx_pending.txpendingFlag = true;
                 return true;
             }
 
@@ -606,16 +606,16 @@ namespace pelbenix
         }
 
         /// <summary>
-        /// Like dataSend but leaves tx_pengding.type unchanged, so the packet goes through
+        /// Like dataSend but leaves tx_pending.type unchanged, so the packet goes through
         /// whichever delegate the previous dataSend chose.
         /// </summary>
         bool dataSendWithOpen(byte[] txdata)
         {
-            if (tx_pengding.txpengdingFlag == false)
+            if (tx_pending.txpendingFlag == false)
             {
-                tx_pengding.txpengdingFlag = true;
-                tx_pengding.txData = txdata;
-                tx_pengding.length = txdata.Length;
+                tx_pending.txpendingFlag = true;
+                tx_pending.txData = txdata;
+                tx_pending.length = txdata.Length;
                 return true;
             }
             return false;
@@ -642,7 +642,7 @@ namespace pelbenix
             // When nothing is in flight the frame is sent at once; otherwise it waits in the queue
             // and goes out from DEVICE_STEP_NONE after the frames before it have been
             // acknowledged.
-            if (tx_pengding.txpengdingFlag == false)
+            if (tx_pending.txpendingFlag == false)
             {
                 dataSendWithOpen(newData);
                 tx_Process();
@@ -658,7 +658,7 @@ namespace pelbenix
             {
                 mac_byte = norsarioSuiyi.wanisharetoall.hexStringToBytes(open_deviceinfo.Info.mac);
             }
-            if (tx_pengding.txpengdingFlag == false)
+            if (tx_pending.txpendingFlag == false)
             {
                 // A pending index error takes priority. The error packet carries the expected
                 // txIndex and the failing command, and no normal request is built on that call.
@@ -752,20 +752,20 @@ namespace pelbenix
             // The packet goes to the device delegate for type 0 and to the driver delegate
             // otherwise. The in-flight flag is cleared only when the delegate returns true, so a
             // refused send is tried again on the next call.
-            if (tx_pengding.txpengdingFlag)
+            if (tx_pending.txpendingFlag)
             {
-                if (tx_pengding.type == 0)
+                if (tx_pending.type == 0)
                 {
-                    if (this.delegateDevice_SendData(tx_pengding.txData))
+                    if (this.delegateDevice_SendData(tx_pending.txData))
                     {
-                        tx_pengding.txpengdingFlag = false;
+                        tx_pending.txpendingFlag = false;
                     }
                 }
                 else
                 {
-                    if (this.delegateDevice_DriverSendData(tx_pengding.txData))
+                    if (this.delegateDevice_DriverSendData(tx_pending.txData))
                     {
-                        tx_pengding.txpengdingFlag = false;
+                        tx_pending.txpendingFlag = false;
                     }
 
                 }                
