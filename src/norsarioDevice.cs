@@ -132,7 +132,6 @@ namespace pelbenix
             DRIVER_SURFACE_TUNING,
         }
 
-        private byte[] Rx_Buffer = new byte[64];
         private byte[] Rx_FIFO = new byte[64];
 
         public norsarioSuiyi.wanisharetoall.this_info_t Info;
@@ -321,7 +320,7 @@ namespace pelbenix
                             var mac = new byte[5];
                             Array.Copy(rxData, 10, mac, 0, 5);
                             this.Info.mac = norsarioSuiyi.wanisharetoall.ToHexString(mac);
-                            this.Info.batteryValue = (byte)(rxData[15]);
+                            this.Info.batteryValue = rxData[15];
                             this.Info.hostIndex = rxData[16];
 
                             bool find_flag = false;
@@ -363,7 +362,7 @@ namespace pelbenix
                                     byte[] name_bytes = new byte[Rx_FIFO[0]];
                                     Array.Copy(Rx_FIFO, 1, name_bytes, 0, Rx_FIFO[0]);
 
-                                    Info.name = System.Text.Encoding.UTF8.GetString(name_bytes);
+                                    Info.name = Encoding.UTF8.GetString(name_bytes);
                                     for (int i = 0; i < find_list.Count; i++)
                                     {
                                         var entry = find_list[i];
@@ -415,7 +414,7 @@ namespace pelbenix
                                     {
                                         byte[] sn_bytes = new byte[Rx_FIFO[0]];
                                         Array.Copy(Rx_FIFO, 1, sn_bytes, 0, Rx_FIFO[0]);
-                                        this.Info.sn = System.Text.Encoding.UTF8.GetString(sn_bytes);
+                                        this.Info.sn = Encoding.UTF8.GetString(sn_bytes);
                                         for (int i = 0; i < find_list.Count; i++)
                                         {
                                             var entry = find_list[i];
@@ -725,7 +724,7 @@ namespace pelbenix
                                 }
                                 // Here byte 7 is the macro slot and byte 8 is the byte offset, not
                                 // a 16-bit packet index as in the other requests.
-                                byte[] baseData = new byte[] { (byte)DEVICE_CMD_T.DEVICE_MACROKEY_UPDATE, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, (byte)macro_update_index, (byte)(open_deviceinfo.txIndex) };
+                                byte[] baseData = new byte[] { (byte)DEVICE_CMD_T.DEVICE_MACROKEY_UPDATE, mac_byte[0], mac_byte[1], mac_byte[2], mac_byte[3], mac_byte[4], (byte)open_deviceinfo.maxSize, macro_update_index, (byte)(open_deviceinfo.txIndex) };
                                 txData = new byte[baseData.Length + open_deviceinfo.maxSize];
                                 Array.Copy(baseData, txData, baseData.Length);
                                 txData[baseData.Length] = (byte)(open_deviceinfo.maxSize - 1);
@@ -875,7 +874,7 @@ namespace pelbenix
         }
         public void loadingBar_setStep(int step)
         {
-            open_deviceinfo.bar_index = (int)step;
+            open_deviceinfo.bar_index = step;
             var value = open_deviceinfo.bar_index * 100 / open_deviceinfo.bar_max;
             device_Event((int)EVENTCODE.DEVICE_BAR_STEP_EVENT, Info.deviceType, value.ToString());
         }
@@ -959,7 +958,7 @@ namespace pelbenix
             this.open_deviceinfo.Info = this.Info;
             find_list.Clear();
             find_list.Add(usbinfo);
-            open_deviceinfo.maxSize = (int)maxpacketSize;
+            open_deviceinfo.maxSize = maxpacketSize;
             open_deviceinfo.timeInterval = timeInterval;
         }
 
@@ -1333,15 +1332,15 @@ namespace pelbenix
                                 // Find data from the driver path uses the same fields as the
                                 // device path, shifted one byte down because the header has
                                 // already been removed.
-                                Info.pid = (UInt32)(driver_data.rx_data[0]) | ((UInt32)driver_data.rx_data[1] << 8) | ((UInt32)driver_data.rx_data[2] << 16) | ((UInt32)driver_data.rx_data[3] << 24);
-                                var version = (UInt32)(driver_data.rx_data[4]) | ((UInt32)driver_data.rx_data[5] << 8) | ((UInt32)driver_data.rx_data[6] << 16) | ((UInt32)driver_data.rx_data[7] << 24);
+                                Info.pid = driver_data.rx_data[0] | ((UInt32)driver_data.rx_data[1] << 8) | ((UInt32)driver_data.rx_data[2] << 16) | ((UInt32)driver_data.rx_data[3] << 24);
+                                var version = driver_data.rx_data[4] | ((UInt32)driver_data.rx_data[5] << 8) | ((UInt32)driver_data.rx_data[6] << 16) | ((UInt32)driver_data.rx_data[7] << 24);
                                 this.Info.version = norsarioSuiyi.wanisharetoall.get_versionString(version);
                                 this.Info.md5actvie = (driver_data.rx_data[8] & 0x01) != 0;
                                 this.Info.dfumode = ((driver_data.rx_data[8] & 0x02) != 0);
                                 var mac = new byte[5];
                                 Array.Copy(driver_data.rx_data, 9, mac, 0, 5);
                                 this.Info.mac = norsarioSuiyi.wanisharetoall.ToHexString(mac);
-                                this.Info.batteryValue = (byte)(driver_data.rx_data[14]);
+                                this.Info.batteryValue = driver_data.rx_data[14];
                                 this.Info.hostIndex = driver_data.rx_data[15];
 
                                 bool find_flag = false;
@@ -1432,10 +1431,6 @@ namespace pelbenix
                             if (DEVICE_STEP_T.DRIVER_GET_PROFILES_NAME == device_step)
                             {
                                 Array.Copy(driver_data.rx_data, 0, driver_profile_name, 0, driver_profile_name.Length);
-                                // The first two bytes of the profile name data are skipped to get
-                                // the name bytes.
-                                var name_bytes = new byte[driver_profile_name.Length - 2];
-                                Array.Copy(driver_profile_name, 2, name_bytes, 0, name_bytes.Length);
                                 Console.WriteLine("DRIVER_GET_PROFILE_NAME:{0}", norsarioSuiyi.wanisharetoall.ToHexString(driver_profile_name));
                                 set_newDeviceStep(DEVICE_STEP_T.DEVICE_STEP_NONE);
                             }
