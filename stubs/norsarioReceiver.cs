@@ -6,6 +6,7 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using static pelbenix.norsarioDevice;
 
 namespace pelbenix
 {
@@ -27,7 +28,7 @@ namespace pelbenix
 
         // By SYSTEM_USB_CMD_TYPE: the size of each record and the command of its read reply.
         static readonly int[] record_sizes = { 20, 0, 130, 41, 28, 646, 36 };
-        static readonly byte[] read_acks = { 69, 0, 70, 71, 72, 73, 74 };
+        static readonly DEVICE_CMD_T[] read_acks = { DEVICE_CMD_T.DEVICE_STATE_NOTIFY, 0, DEVICE_CMD_T.BUTTONS_DATA_ACK, DEVICE_CMD_T.PERFORMANCE_DATA_ACK, DEVICE_CMD_T.LIGHTING_DATA_ACK, DEVICE_CMD_T.MACROS_DATA_ACK, DEVICE_CMD_T.PROFILES_NAME_ACK };
         private Dictionary<(int, int), byte[]> records = new Dictionary<(int, int), byte[]>();
         private byte[] write_data;
         private int write_count;
@@ -39,55 +40,55 @@ namespace pelbenix
         {
             switch (txData[0])
             {
-                case 3:
-                    // DEVICE_ERROR_INDEX_ACK is taken without an answer.
+                case (byte)DEVICE_CMD_T.DEVICE_ERROR_INDEX_ACK:
+                    // taken without an answer
                     break;
-                case 4:
-                    reply(new byte[] { 5 }, find_Fields());
+                case (byte)DEVICE_CMD_T.DEVICE_FIND_CMD:
+                    reply(new byte[] { (byte)DEVICE_CMD_T.DEVICE_FIND_CMD_ACK }, find_Fields());
                     break;
-                case 6:
+                case (byte)DEVICE_CMD_T.DEVICE_INFO_NAME_CMD:
                     device_Reply(txData, counted(name));
                     break;
-                case 8:
+                case (byte)DEVICE_CMD_T.DEVICE_INFO_NAME_UPDATECMD:
                     // A queued frame [cmd, MAC 5, maxSize, index lo, index hi, len, payload]; the
                     // payload of DEVICE_INFO_NAME_UPDATECMD is [n, n UTF-8 bytes].
                     name = Encoding.UTF8.GetString(txData, 11, txData[10]);
-                    reply(new byte[] { 9, txData[7], txData[8] });
+                    reply(new byte[] { (byte)DEVICE_CMD_T.DEVICE_INFO_NAME_UPDATECMD_ACK, txData[7], txData[8] });
                     break;
-                case 10:
+                case (byte)DEVICE_CMD_T.DEVICE_INFO_SN_CMD:
                     device_Reply(txData, counted(sn));
                     break;
-                case 12:
+                case (byte)DEVICE_CMD_T.DEVICE_HOST_CONFIG_READ:
                     device_Reply(txData, host_config);
                     break;
-                case 16:
+                case (byte)DEVICE_CMD_T.DEVICE_FLASH_CONFIG_READ:
                     // [..., table_Start LE32, table_Size LE32]
                     int start = (int)BinaryPrimitives.ReadUInt32LittleEndian(txData.AsSpan(9));
                     device_Reply(txData, flash[start..(start + (int)BinaryPrimitives.ReadUInt32LittleEndian(txData.AsSpan(13)))]);
                     break;
-                case 32:
-                    // [32, MAC 5, maxSize, slot, offset, len, data]
+                case (byte)DEVICE_CMD_T.DEVICE_MACROKEY_UPDATE:
+                    // [cmd, MAC 5, maxSize, slot, offset, len, data]
                     Array.Copy(txData, 10, macro_keys[txData[7]], txData[8], txData[9]);
-                    reply(new byte[] { 33, txData[7], txData[8] });
+                    reply(new byte[] { (byte)DEVICE_CMD_T.DEVICE_MACROKEY_UPDATEE_ACK, txData[7], txData[8] });
                     break;
-                case < 64:
+                case < (byte)DEVICE_CMD_T.FIND_DEVICES_CMD:
                     reply(new byte[] { (byte)(txData[0] + 1), txData[7], txData[8] });
                     break;
-                case 64:
-                    driver_Reply(65, find_Fields());
+                case (byte)DEVICE_CMD_T.FIND_DEVICES_CMD:
+                    driver_Reply(DEVICE_CMD_T.FIND_DEVICES_CMD_ACK, find_Fields());
                     break;
-                case 66:
+                case (byte)DEVICE_CMD_T.OPEN_DEVICE_DRIVER_PIPE:
                     // The pipe opens only for this device's MAC; MAC and pipe ID are echoed.
                     if (txData.AsSpan(2, 5).SequenceEqual(mac))
                     {
-                        driver_Reply(67, txData[2..8]);
+                        driver_Reply(DEVICE_CMD_T.OPEN_DEVICE_DRIVER_PIPE_ACK, txData[2..8]);
                     }
                     break;
-                case 68:
-                    // [68, 0x81, type, profile, type index, index]: the whole record is answered.
+                case (byte)DEVICE_CMD_T.SYSTEM_USB_CMD:
+                    // [cmd, 0x81, type, profile, type index, index]: the whole record is answered.
                     driver_Reply(read_acks[txData[2]], record(txData[2], txData[3]));
                     break;
-                case >= 75 and <= 84:
+                case >= (byte)DEVICE_CMD_T.BUTTON_DATA_UPDATE and <= (byte)DEVICE_CMD_T.SURFACE_TUNING_CMD:
                     write_Packet(txData);
                     break;
             }
@@ -143,7 +144,7 @@ namespace pelbenix
                 write_data = new byte[write_count * 62];
             }
             Array.Copy(txData, 2, write_data, index * 62, 62);
-            reply(new byte[] { 95, 0x81, txData[0], txData[1], 0 });
+            reply(new byte[] { (byte)DEVICE_CMD_T.USB_ACK_CMD, 0x81, txData[0], txData[1], 0 });
             if (index == write_count - 1)
             {
                 write_Apply(txData[0], write_data);
@@ -153,31 +154,31 @@ namespace pelbenix
         // The zero padding of the last packet falls outside the fields written.
         void write_Apply(byte cmd, byte[] data)
         {
-            switch (cmd)
+            switch ((DEVICE_CMD_T)cmd)
             {
-                case 75:
+                case DEVICE_CMD_T.BUTTON_DATA_UPDATE:
                     // profile, button index, 8-byte entry; entries follow two leading bytes
                     Array.Copy(data, 2, record(2, data[0]), 2 + data[1] * 8, 8);
                     break;
-                case 80:
+                case DEVICE_CMD_T.MACROS_NAME_UPDATE:
                     // profile, macro index, UTF-8 name into the 34-byte name field at byte 3
                     Array.Copy(data, 2, record(5, data[0]), 3, 34);
                     break;
-                case 82:
+                case DEVICE_CMD_T.DATA_CLEAR_CMD:
                     // clear: type, profile, index
                     records[(data[0], data[1])] = new byte[record_sizes[data[0]]];
                     break;
-                case 83:
+                case DEVICE_CMD_T.DATA_RESET_CMD:
                     // reset: the record is built again with its first values
                     records.Remove((data[0], data[1]));
                     break;
-                case 84:
+                case DEVICE_CMD_T.SURFACE_TUNING_CMD:
                     // surface tuning: the result carries the two bytes of the request
-                    reply(new byte[] { 85, 0x81, 0, data[0], data[1] });
+                    reply(new byte[] { (byte)DEVICE_CMD_T.SURFACE_TUNING_ACK, 0x81, 0, data[0], data[1] });
                     break;
                 default:
-                    // 76 buttons, 77 performance, 78 lighting, 79 macro, 81 profile name
-                    int type = new int[] { 2, 3, 4, 5, 0, 6 }[cmd - 76];
+                    // BUTTONS_DATA_UPDATE to PROFILES_NAME_UPDATE; MACROS_NAME_UPDATE is served above
+                    int type = new int[] { 2, 3, 4, 5, 0, 6 }[cmd - (byte)DEVICE_CMD_T.BUTTONS_DATA_UPDATE];
                     Array.Copy(data, record(type, data[0]), record_sizes[type]);
                     break;
             }
@@ -225,12 +226,12 @@ namespace pelbenix
         }
 
         // Driver path: [cmd, 0x80|count on the first packet else its index, 62 data bytes].
-        void driver_Reply(byte cmd, byte[] data)
+        void driver_Reply(DEVICE_CMD_T cmd, byte[] data)
         {
             int count = (data.Length + 61) / 62;
             for (int i = 0; i < count; i++)
             {
-                reply(new byte[] { cmd, (byte)(i == 0 ? 0x80 | count : i) }, data[(i * 62)..Math.Min(data.Length, i * 62 + 62)]);
+                reply(new byte[] { (byte)cmd, (byte)(i == 0 ? 0x80 | count : i) }, data[(i * 62)..Math.Min(data.Length, i * 62 + 62)]);
             }
         }
 
