@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static pelbenix.norsarioDevice;
 
 // norsarioDevice writes its results to Console, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,7 +15,7 @@ namespace pelbenix
         norsarioDevice device = new norsarioDevice();
         norsarioReceiver receiver = new norsarioReceiver();
         List<byte[]> sent = new List<byte[]>();
-        List<(int code, string text)> events = new List<(int, string)>();
+        List<(EVENTCODE code, string text)> events = new List<(EVENTCODE, string)>();
         StringWriter output = new StringWriter();
 
         public norsarioDeviceTests()
@@ -22,7 +23,7 @@ namespace pelbenix
             Console.SetOut(output);
             device.delegateDevice_SendData += data_Send;
             device.delegateDevice_DriverSendData += data_Send;
-            device.delegate_cmd_event += (code, type, text) => events.Add((code, text));
+            device.delegate_cmd_event += (code, type, text) => events.Add(((EVENTCODE)code, text));
         }
 
         bool data_Send(byte[] report)
@@ -119,7 +120,7 @@ namespace pelbenix
 
             UInt32 v = receiver.version;
             string mac = Convert.ToHexString(receiver.mac);
-            Assert.Contains((301, $"2#5#{receiver.pid:X8}#{mac}#{v >> 24}.{(v >> 16) & 0xFF}.{(v >> 8) & 0xFF}.{v & 0xFF}#{receiver.battery}"), events);
+            Assert.Contains((EVENTCODE.DEVICE_GET_FIND_EVENT, $"2#5#{receiver.pid:X8}#{mac}#{v >> 24}.{(v >> 16) & 0xFF}.{(v >> 8) & 0xFF}.{v & 0xFF}#{receiver.battery}"), events);
             Assert.Contains(driverPath ? "FIND_DEVICES_CMD_ACK:" : "MAC:" + mac, output.ToString());
         }
 
@@ -135,7 +136,7 @@ namespace pelbenix
             byte[] request = sent[^1];
             int count = sent.Count;
             // A wrong pipe ID keeps the request going out; the stand-in's echo ends it.
-            device.rx_Process(report(67, 0x81, request[2], request[3], request[4], request[5], request[6], (byte)(request[7] + 1)));
+            device.rx_Process(report((byte)DEVICE_CMD_T.OPEN_DEVICE_DRIVER_PIPE_ACK, 0x81, request[2], request[3], request[4], request[5], request[6], (byte)(request[7] + 1)));
             run_Ticks(1);
             Assert.Equal(count + 1, sent.Count);
             Assert.Equal(request, sent[^1]);
@@ -161,7 +162,7 @@ namespace pelbenix
         {
             open_Pipe();
             device.driver_get_device_buttons();
-            device.rx_Process(report(70, 0x81, 1));
+            device.rx_Process(report((byte)DEVICE_CMD_T.BUTTONS_DATA_ACK, 0x81, 1));
             Assert.DoesNotContain("DRIVER_GET_BUTTONS_DATA", output.ToString());
             run_Ticks(1);
             Assert.Contains("DRIVER_GET_BUTTONS_DATA:" + Convert.ToHexString(receiver.record(2, 0)), output.ToString());
@@ -273,7 +274,7 @@ namespace pelbenix
             device.driver_update_device_buttons(0, Convert.ToHexString(data));
             run_Ticks(1);
             int count = sent.Count;
-            device.rx_Process(report(95, 0x81, 76, 1, 1));
+            device.rx_Process(report((byte)DEVICE_CMD_T.USB_ACK_CMD, 0x81, (byte)DEVICE_CMD_T.BUTTONS_DATA_UPDATE, 1, 1));
             run_Ticks(1);
             Assert.Equal(0x83, sent[count][1]);
             run_Ticks(3);
@@ -285,15 +286,16 @@ namespace pelbenix
         {
             open_DevicePath();
             run_Ticks(400);
-            Assert.Equal(new[] { 302, 303, 304, 305, 308 }, events.Select(e => e.code).Where(code => code > 301 && code != 307));
-            Assert.Contains((302, receiver.name), events);
-            Assert.Contains((303, receiver.sn), events);
+            Assert.Equal(new[] { EVENTCODE.DEVICE_GET_NAME_EVENT, EVENTCODE.DEVICE_GET_SN_EVENT, EVENTCODE.DEVICE_GET_HOSTCONFIG_EVENT, EVENTCODE.DEVICE_GET_FLASHCONFIG_EVENT, EVENTCODE.DEVICE_READ_INFO_FINISH },
+                events.Select(e => e.code).Where(code => code > EVENTCODE.DEVICE_GET_FIND_EVENT && code != EVENTCODE.DEVICE_BAR_STEP_EVENT));
+            Assert.Contains((EVENTCODE.DEVICE_GET_NAME_EVENT, receiver.name), events);
+            Assert.Contains((EVENTCODE.DEVICE_GET_SN_EVENT, receiver.sn), events);
             Assert.Equal(receiver.host_config, device.open_deviceinfo.hostCfg);
             foreach (var (start, end) in new[] { (0, 8192 + 1024), (16384, 16384 + 1024), (24576, 24576 + 1024) })
             {
                 Assert.Equal(receiver.flash[start..end], device.open_deviceinfo.tableData[start..end]);
             }
-            var progress = events.Where(e => e.code == 307).Select(e => int.Parse(e.text)).ToList();
+            var progress = events.Where(e => e.code == EVENTCODE.DEVICE_BAR_STEP_EVENT).Select(e => int.Parse(e.text)).ToList();
             Assert.True(progress.Count > 300);
             Assert.Equal(progress.OrderBy(value => value), progress);
             Assert.True(device.open_deviceinfo.openFlag);
@@ -307,17 +309,17 @@ namespace pelbenix
             receiver.sn = sn;
             open_DevicePath();
             run_Ticks(400);
-            Assert.DoesNotContain(events, e => e.code == 303);
-            Assert.Contains(events, e => e.code == 308);
+            Assert.DoesNotContain(events, e => e.code == EVENTCODE.DEVICE_GET_SN_EVENT);
+            Assert.Contains(events, e => e.code == EVENTCODE.DEVICE_READ_INFO_FINISH);
         }
 
         [Fact]
         public void name_reply_out_of_order_sends_index_error()
         {
             open_DevicePath();
-            device.rx_Process(report(7, 5, 0, 1, 0));
+            device.rx_Process(report((byte)DEVICE_CMD_T.DEVICE_INFO_NAME_CMD_ACK, 5, 0, 1, 0));
             run_Ticks(1);
-            Assert.Equal(new byte[] { 3 }.Concat(receiver.mac).Concat(new byte[] { 32, 0, 0, 7 }), sent[^1]);
+            Assert.Equal(new byte[] { (byte)DEVICE_CMD_T.DEVICE_ERROR_INDEX_ACK }.Concat(receiver.mac).Concat(new byte[] { 32, 0, 0, (byte)DEVICE_CMD_T.DEVICE_INFO_NAME_CMD_ACK }), sent[^1]);
         }
 
         [Fact]
@@ -338,8 +340,8 @@ namespace pelbenix
         public void queued_frames_are_confirmed_in_order()
         {
             open_Pipe();
-            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_INFO_NAME_UPDATECMD, 1, new byte[] { 4, (byte)'D', (byte)'e', (byte)'s', (byte)'k' });
-            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 2, new byte[] { 2 });
+            device.add_TxData(DEVICE_CMD_T.DEVICE_INFO_NAME_UPDATECMD, 1, new byte[] { 4, (byte)'D', (byte)'e', (byte)'s', (byte)'k' });
+            device.add_TxData(DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 2, new byte[] { 2 });
             deliver();
             int count = sent.Count;
             run_Ticks(2);
@@ -347,14 +349,14 @@ namespace pelbenix
 
             open_DevicePath();
             run_Ticks(400);
-            Assert.Contains((302, "Desk"), events);
+            Assert.Contains((EVENTCODE.DEVICE_GET_NAME_EVENT, "Desk"), events);
         }
 
         [Fact]
         public void queued_frame_whose_answer_is_lost_is_sent_again()
         {
             open_Pipe();
-            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 7, new byte[] { 1 });
+            device.add_TxData(DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 7, new byte[] { 1 });
             byte[] frame = sent[^1];
             lose();
             int count = sent.Count;
@@ -369,14 +371,14 @@ namespace pelbenix
         public void init_drops_queued_frames_close_keeps_them(bool init)
         {
             open_Pipe();
-            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 7, new byte[] { 1 });
+            device.add_TxData(DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 7, new byte[] { 1 });
             byte[] first = sent[^1];
             lose();
             if (init)
                 device.Device_Init(1);
             else
                 device.Device_Close();
-            device.add_TxData(norsarioDevice.DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 8, new byte[] { 2 });
+            device.add_TxData(DEVICE_CMD_T.DEVICE_HOSTINDEX_CHANGE, 8, new byte[] { 2 });
             deliver();
             int count = sent.Count;
             run_Ticks(1);
